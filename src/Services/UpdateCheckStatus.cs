@@ -1,0 +1,12 @@
+namespace ObdeNix.AIBridge.Services;
+
+/// <summary>
+/// Outcome of an application update check.
+/// </summary>
+public enum UpdateCheckStatus
+{
+    Latest,
+    Skipped,
+    Updating,
+    Failed,
+}
