@@ -3,11 +3,7 @@ using System.ComponentModel;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization.Attributes;
 using MongoDB.Driver;
-using ObdeNix.AIBridge.Common.Exceptions;
-using ObdeNix.AIBridge.Common.Extensions;
-using ObdeNix.AIBridge.Common.ViewModels.Controls;
 using ObdeNix.AIBridge.Services;
-using ObdeNix.AIBridge.Utils;
 
 namespace ObdeNix.AIBridge.ViewModels;
 

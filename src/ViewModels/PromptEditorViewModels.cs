@@ -580,7 +580,7 @@ public sealed class PromptTabViewModel : ViewModelBase
                 requestData.ChatHistory.Add(item);
             }
 
-            var result = await PromptRuntimeService.Instance.ExecuteAsync(DestinationEntity, "POST", requestData);
+            var result = await PromptRuntimeService.Instance.ExecuteAsync(DestinationEntity, "POST", requestData, CancellationToken.None);
             if (result.IsSuccess)
             {
                 ChatMessages.Add(ChatMessageViewModel.Assistant(result.Answer));

@@ -1194,14 +1194,14 @@ namespace ObdeNix.AIBridge.Services.Runtime
             // The configured encoding is a fallback; a byte order mark in the file takes
             // precedence.
             using var reader = new StreamReader(file, GetCsvEncoding(info), detectEncodingFromByteOrderMarks: true);
-            using SepReader csvReader = sep.Reader(options =>
+            // Rows with fewer or more columns than the header are allowed. Missing columns
+            // read as empty and extra columns are ignored.
+            using SepReader csvReader = sep.Reader(options => options with
             {
-                options.HasHeader = !info.NoHeader;
-                options.Unescape = true;
-                options.Trim = SepTrim.All;
-                // Rows with fewer or more columns than the header are allowed. Missing columns
-                // read as empty and extra columns are ignored.
-                options.DisableColCountCheck = true;
+                HasHeader = !info.NoHeader,
+                Unescape = true,
+                Trim = SepTrim.All,
+                DisableColCountCheck = true
             }).From(reader);
 
             int rowIndex = 0;

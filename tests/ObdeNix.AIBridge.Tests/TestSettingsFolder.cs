@@ -1,0 +1,19 @@
+using System.Runtime.CompilerServices;
+
+namespace ObdeNix.AIBridge.Tests;
+
+/// <summary>
+/// Points the program's settings folder (ApplicationData, which follows XDG_CONFIG_HOME on Linux)
+/// at a fresh temporary folder before any settings singleton is read.
+/// </summary>
+internal static class TestSettingsFolder
+{
+    public static string Root { get; } = Path.Combine(Path.GetTempPath(), "obdenix-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+    }
+}
