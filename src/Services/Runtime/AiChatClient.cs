@@ -15,7 +15,7 @@ public sealed class AiChatClient
     /// Rough estimate for progress reporting only, not real token counts.
     /// </summary>
     private const int ApproxCharactersPerToken = 2;
-    private const string AzureOpenAiApiVersion = "2025-04-01-preview";
+    internal const string AzureOpenAiApiVersion = "2025-04-01-preview";
 
     private static AiChatClient _instance;
 
@@ -157,7 +157,7 @@ public sealed class AiChatClient
         return new AiChatResult(true, accumulator.Answer, string.Empty, accumulator.Usage, telemetry);
     }
 
-    private static string GetBaseUrl(Configurations.AiKeyInfo aiKey)
+    internal static string GetBaseUrl(Configurations.AiKeyInfo aiKey)
     {
         if (!string.IsNullOrWhiteSpace(aiKey.BaseUrl))
             return AiProviderEndpoint.NormalizeBaseUrl(aiKey.Provider, aiKey.BaseUrl);
@@ -191,7 +191,7 @@ public sealed class AiChatClient
         return body;
     }
 
-    private static bool ShouldTryAzureDeploymentFallback(Configurations.AiKeyInfo aiKey, string errorMessage)
+    internal static bool ShouldTryAzureDeploymentFallback(Configurations.AiKeyInfo aiKey, string errorMessage)
     {
         // Matching "404" anywhere in the message also matches it in the URL or error body, not
         // just the status code.
@@ -252,7 +252,7 @@ public sealed class AiChatClient
         return (long) Math.Round(_timeProvider.GetElapsedTime(startedTimestamp).TotalMilliseconds, MidpointRounding.AwayFromZero);
     }
 
-    private static string TrimError(string value)
+    internal static string TrimError(string value)
     {
         if (string.IsNullOrWhiteSpace(value))
             return "Empty response body.";

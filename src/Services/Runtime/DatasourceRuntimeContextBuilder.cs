@@ -321,7 +321,7 @@ public sealed class DatasourceRuntimeContextBuilder
         // reports zero candidates.
         if (!info.FolderSync) return File.Exists(info.FileLocation) ? new[] { info.FileLocation } : Array.Empty<string>();
         return GetFolderFiles(info.FolderPath, info.FolderLevel, info.FileLocation, info.MustHaveSameFilename, info.EnableFilterFilename ? info.FilterFilename : string.Empty,
-            (file) => string.Equals(Path.GetExtension(file), ".csv", StringComparison.OrdinalIgnoreCase));
+            (file) => string.Equals(Path.GetExtension(file), ".csv", StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetExtension(file), ".txt", StringComparison.OrdinalIgnoreCase));
     }
 
     private static string[] GetExcelTargetFiles(ExcelDatasourceInfo info)
@@ -344,9 +344,9 @@ public sealed class DatasourceRuntimeContextBuilder
         string baseFolder = string.IsNullOrWhiteSpace(folderPath) ? GetFolderPath(fileLocation, folderLevel) : folderPath;
         if (string.IsNullOrWhiteSpace(baseFolder) || !Directory.Exists(baseFolder)) return Array.Empty<string>();
         string pattern = string.IsNullOrWhiteSpace(filterPattern) ? "*.*" : filterPattern;
-        // Subfolders are always searched at every depth. The name pattern narrows the search, and
-        // the extension check still applies to whatever it matches.
-        IEnumerable<string> files = Directory.GetFiles(baseFolder, pattern, SearchOption.AllDirectories).Where(extensionFilter);
+        // Subfolders are always searched at every depth. The name patterns, separated by ';' as in
+        // the dialogs, narrow the search, and the extension check still applies to whatever they match.
+        IEnumerable<string> files = pattern.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).SelectMany((item) => Directory.GetFiles(baseFolder, item, SearchOption.AllDirectories)).Distinct(StringComparer.OrdinalIgnoreCase).Where(extensionFilter);
         if (mustHaveSameFilename)
         {
             string fileName = Path.GetFileName(fileLocation);

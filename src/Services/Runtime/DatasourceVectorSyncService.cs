@@ -1537,12 +1537,14 @@ namespace ObdeNix.AIBridge.Services.Runtime
                 return Array.Empty<string>();
             }
 
-            // The filter is a Directory.GetFiles wildcard pattern and is applied before the
-            // extension check.
+            // The filter holds Directory.GetFiles wildcard patterns separated by ';', as in the
+            // dialogs, and is applied before the extension check.
             string searchPattern = string.IsNullOrWhiteSpace(filterPattern) ? "*.*" : filterPattern;
             // Every subfolder is searched, whatever the folder level, so the level only sets the
             // root.
-            IEnumerable<string> files = Directory.GetFiles(root, searchPattern, SearchOption.AllDirectories)
+            IEnumerable<string> files = searchPattern.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .SelectMany(pattern => Directory.GetFiles(root, pattern, SearchOption.AllDirectories))
+                .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Where(extensionFilter);
 
             if (mustHaveSameFilename)

@@ -96,7 +96,7 @@ public static class JsonDatasourceReader
 
                 // A malformed line throws and ends the enumeration; records already yielded stay
                 // delivered.
-                JToken lineToken = JToken.Parse(line);
+                JToken lineToken = JToken.ReadFrom(new JsonTextReader(new StringReader(line)) { DateParseHandling = DateParseHandling.None });
                 foreach (JToken record in ExpandRecords(lineToken, rootPath))
                 {
                     if (IsRowInRange(lineIndex, startIndex, endIndex))

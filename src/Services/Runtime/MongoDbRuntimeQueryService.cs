@@ -20,7 +20,7 @@ namespace ObdeNix.AIBridge.Services.Runtime
         /// Matches a bracketed key such as "[ customer.id ]"; spaces and tabs inside the brackets
         /// are ignored, and the key may hold letters, digits, '_', '.' and '-'.
         /// </summary>
-        private static readonly Regex PlaceholderRegex = new Regex(@"\[[ \t]*(?<key>[A-Za-z0-9_.-]+)[ \t]*\]", RegexOptions.Compiled);
+        internal static readonly Regex PlaceholderRegex = new Regex(@"\[[ \t]*(?<key>[A-Za-z0-9_.-]+)[ \t]*\]", RegexOptions.Compiled);
         private static readonly HashSet<string> AggregateStageNames = new HashSet<string>(StringComparer.Ordinal)
         {
             "$addFields", "$bucket", "$bucketAuto", "$count", "$densify", "$documents", "$facet", "$fill", "$geoNear",
@@ -372,7 +372,7 @@ namespace ObdeNix.AIBridge.Services.Runtime
                 text.Contains("UTF-8", StringComparison.OrdinalIgnoreCase);
         }
 
-        private static string RemoveLineComments(string value)
+        internal static string RemoveLineComments(string value)
         {
             if (string.IsNullOrWhiteSpace(value))
             {

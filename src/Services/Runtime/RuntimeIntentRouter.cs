@@ -186,6 +186,7 @@ public sealed class RuntimeIntentRouter
             }
         }
 
-        return builder.ToString().Normalize(NormalizationForm.FormC);
+        // "đ" has no decomposition, so it is mapped to "d" by hand.
+        return builder.ToString().Normalize(NormalizationForm.FormC).Replace('đ', 'd');
     }
 }

@@ -1,0 +1,6 @@
+namespace ObdeNix.AIBridge.Services;
+
+/// <summary>
+/// JSON body of a sign-in request to /user/auth.
+/// </summary>
+public sealed record UserAuthRequest(string? Username, string? Password);
