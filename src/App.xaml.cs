@@ -235,7 +235,7 @@ namespace ObdeNix.AIBridge
 
             if (!AppGeneralSetting.Instance.Setting.MinimizeToTrayOnClose)
             {
-                _isRealExit = true;
+                ExitApplication();
                 return;
             }
 

@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 namespace ObdeNix.AIBridge.Configurations
 {
     /// <summary>
-    /// Holds the per-install client id kept in client.json.
+    /// Holds the per-install client id and the update feed address kept in client.json.
     /// </summary>
     public sealed class AppClientSetting
     {
@@ -92,5 +92,11 @@ namespace ObdeNix.AIBridge.Configurations
     public sealed class AppClientSettingData
     {
         public string ClientId { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Address of the update feed (UpdateAppInfo JSON). While blank, update checks fail without
+        /// a request.
+        /// </summary>
+        public string UpdateUrl { get; set; } = string.Empty;
     }
 }
