@@ -374,7 +374,7 @@ namespace ObdeNix.AIBridge.ViewModels
         /// <summary>
         /// Caps error text at 500 characters so long service responses don't flood the message box.
         /// </summary>
-        private static string TrimTestMessage(string value)
+        internal static string TrimTestMessage(string value)
         {
             if (string.IsNullOrWhiteSpace(value))
             {
@@ -388,7 +388,7 @@ namespace ObdeNix.AIBridge.ViewModels
         /// Keeps the first and last three characters, e.g. "sk-abcdef123" becomes "sk-****123".
         /// Keys of six characters or fewer reveal nothing and become "******".
         /// </summary>
-        private static string MaskApiKey(string apiKey)
+        internal static string MaskApiKey(string apiKey)
         {
             if (string.IsNullOrWhiteSpace(apiKey))
             {

@@ -254,9 +254,8 @@ public sealed class SettingViewModel : ViewModelBase, IDisposable
             }
 
             RefreshWebServerUrlPreview();
-            // Only the certificate section is refreshed here. WebServerPfxVisibility also depends
-            // on the protocol but gets no change notification from this setter.
             OnPropertyChanged(nameof(WebServerCertificateVisibility));
+            OnPropertyChanged(nameof(WebServerPfxVisibility));
         }
     }
 
