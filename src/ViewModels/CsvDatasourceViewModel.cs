@@ -244,6 +244,7 @@ namespace ObdeNix.AIBridge.ViewModels
                 if (!SetProperty(ref _noHeader, value))
                     return;
 
+                OnPropertyChanged(nameof(TotalColumnsEnabled));
                 ResetConnectionTest();
             }
         }
