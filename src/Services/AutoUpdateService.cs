@@ -45,9 +45,6 @@ public sealed class AutoUpdateService
     public void Start()
     {
         _stopTokenSource = new CancellationTokenSource();
-        // Writes client.json so that the install keeps its client id across launches and the
-        // UpdateUrl field is there to fill.
-        AppClientSetting.Instance.Save();
         _ = Task.Run(() => CheckForUpdateAsync(showUpToDateMessage: false));
     }
 

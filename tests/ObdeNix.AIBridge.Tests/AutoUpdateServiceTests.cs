@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using ObdeNix.AIBridge.Configurations;
 using ObdeNix.AIBridge.Services;
+using ObdeNix.AIBridge.StandIn;
 
 namespace ObdeNix.AIBridge.Tests;
 
@@ -38,5 +39,22 @@ public sealed class AutoUpdateServiceTests : IDisposable
         var result = await AutoUpdateService.Instance.CheckForUpdateAsync(showUpToDateMessage: true);
 
         Assert.Equal(UpdateCheckStatus.Failed, result.Status);
+    }
+
+    [Theory]
+    [InlineData("same", UpdateCheckStatus.Latest)]
+    [InlineData("newer", UpdateCheckStatus.Skipped)]
+    public async Task CheckForUpdate_ComparesTheFeedVersionWithTheCurrentOne(string feed, UpdateCheckStatus expected)
+    {
+        Version current = Version.Parse(AutoUpdateService.Instance.CurrentVersion);
+        string version = feed == "same" ? current.ToString() : new Version(current.Major, current.Minor + 1, 0).ToString();
+        string file = Path.Combine(TestSettingsFolder.Root, "update-" + Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(file, "{\"version\":\"" + version + "\",\"url\":\"setup.exe\",\"mandatory\":{\"value\":false}}");
+        using var server = StandInServer.Start(httpPort: 0, mongoPort: null, updateFile: file);
+        AppClientSetting.Instance.Setting.UpdateUrl = server.UpdateUrl;
+
+        var result = await AutoUpdateService.Instance.CheckForUpdateAsync(showUpToDateMessage: true);
+
+        Assert.Equal(expected, result.Status);
     }
 }
