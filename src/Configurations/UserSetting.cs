@@ -51,6 +51,17 @@ namespace ObdeNix.AIBridge.Configurations
             }
         }
 
+        /// <summary>
+        /// The sign-in rule of the program and of POST /user/auth: an enabled user whose username
+        /// and password both match exactly.
+        /// </summary>
+        public UserInfo? FindEnabledUser(string? username, string? password)
+        {
+            return Setting.Users.FirstOrDefault(item => item.IsEnabled &&
+                                                        string.Equals(item.Username, username, StringComparison.Ordinal) &&
+                                                        string.Equals(item.Password, password, StringComparison.Ordinal));
+        }
+
         public void Save()
         {
             try

@@ -1,6 +1,5 @@
 using ObdeNix.AIBridge.Configurations;
 using System;
-using System.Linq;
 
 namespace ObdeNix.AIBridge.Services;
 
@@ -45,10 +44,7 @@ public sealed class AuthSessionService
             return false;
         }
 
-        UserInfo? user = UserSetting.Instance.Setting.Users
-            .FirstOrDefault(item => item.IsEnabled &&
-                                    string.Equals(item.Username, username, StringComparison.Ordinal) &&
-                                    string.Equals(item.Password, password, StringComparison.Ordinal));
+        UserInfo? user = UserSetting.Instance.FindEnabledUser(username, password);
         if (user == null)
         {
             return false;

@@ -29,10 +29,7 @@ namespace ObdeNix.AIBridge.Services
                     return TypedResults.BadRequest(new AuthErrorResponse("Username and password are required."));
                 }
 
-                var user = UserSetting.Instance.Setting.Users
-                    .FirstOrDefault(item => item.IsEnabled &&
-                                            string.Equals(item.Username, request.Username, StringComparison.Ordinal) &&
-                                            string.Equals(item.Password, request.Password, StringComparison.Ordinal));
+                var user = UserSetting.Instance.FindEnabledUser(request.Username, request.Password);
 
                 if (user == null)
                 {

@@ -9,8 +9,8 @@ public sealed class KeywordRetrievalServiceTests
     [Fact]
     public void SelectTopRows_RanksRowsSharingTheQuestionsWordsFirst()
     {
-        var rows = new[] { Row("Vios", "white"), Row("Camry", "black"), Row("Corolla", "red"), Row("Camry", "trắng") };
-        var query = KeywordRetrievalService.Instance.BuildQuery(new RuntimeRequestData { ChatMessage = "Which Camry is trang?" });
+        var rows = new[] { Row("Vios", "white"), Row("Camry", "black"), Row("Corolla", "red"), Row("Camry", "đẹp") };
+        var query = KeywordRetrievalService.Instance.BuildQuery(new RuntimeRequestData { ChatMessage = "Which Camry is dep?" });
 
         var top = KeywordRetrievalService.Instance.SelectTopRows(rows, query, 2);
 

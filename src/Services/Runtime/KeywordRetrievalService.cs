@@ -116,7 +116,7 @@ public sealed class KeywordRetrievalService
             return string.Empty;
 
         // Decomposing then dropping non-spacing marks removes diacritics, e.g. "của" becomes
-        // "cua".
+        // "cua"; "đ" has no decomposition, so it is mapped to "d" by hand.
         string normalized = value.Normalize(NormalizationForm.FormD);
         StringBuilder builder = new(normalized.Length);
         foreach (char ch in normalized)
@@ -125,6 +125,6 @@ public sealed class KeywordRetrievalService
                 builder.Append(char.ToLowerInvariant(ch));
         }
 
-        return builder.ToString().Normalize(NormalizationForm.FormC);
+        return builder.ToString().Normalize(NormalizationForm.FormC).Replace('đ', 'd');
     }
 }

@@ -182,7 +182,7 @@ public sealed class RuntimeIntentRouter
             // NonSpacingMark strips the accents.
             if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
             {
-                builder.Append(char.ToLowerInvariant(c) == 'đ' ? 'd' : char.ToLowerInvariant(c));
+                builder.Append(char.ToLowerInvariant(c));
             }
         }
 
