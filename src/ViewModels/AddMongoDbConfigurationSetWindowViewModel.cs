@@ -183,7 +183,6 @@ public sealed class MongoDbDatasourceViewModel : ViewModelBase
     private readonly RelayCommand _deleteFieldCommand;
     private bool _isStepOneVisible = true;
     private bool _isReadingFields;
-    private bool _enableAutoSync;
     private bool _omitEmptyFieldsWithoutDescription = true;
     private bool _enableAggregation;
     private string _connectionString = string.Empty;
@@ -284,12 +283,6 @@ public sealed class MongoDbDatasourceViewModel : ViewModelBase
     {
         get => _modifierKey;
         set => SetProperty(ref _modifierKey, value);
-    }
-
-    public bool EnableAutoSync
-    {
-        get => _enableAutoSync;
-        set => SetProperty(ref _enableAutoSync, value);
     }
 
     public string Name
@@ -441,7 +434,6 @@ public sealed class MongoDbDatasourceViewModel : ViewModelBase
             Description = Description,
             FilterQuery = FilterQuery,
             OmitEmptyFieldsWithoutDescription = OmitEmptyFieldsWithoutDescription,
-            EnableAutoSync = EnableAutoSync,
             SyncIntervalMinutes = _syncIntervalMinutes,
             ModifierKey = ModifierKey,
             Aggregation = new DatasourceAggregationInfo
@@ -607,7 +599,6 @@ public sealed class MongoDbDatasourceViewModel : ViewModelBase
         CollectionName = datasource.CollectionName;
         FilterQuery = datasource.FilterQuery;
         ModifierKey = datasource.ModifierKey;
-        EnableAutoSync = datasource.EnableAutoSync;
         _syncIntervalMinutes = datasource.SyncIntervalMinutes;
         Name = datasource.Name;
         Description = datasource.Description;

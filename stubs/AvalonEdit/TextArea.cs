@@ -1,5 +1,6 @@
-// Stands in for AvalonEdit's TextArea, Caret and TextView: the caret is the text box's caret, and
-// the view holds its line transformers without drawing them.
+// Stands in for AvalonEdit's TextArea, Caret and TextView: the caret is the text box's caret (a
+// selection stays when the caret is put at one of its ends), and the view holds its line
+// transformers without drawing them.
 using System.Windows.Controls;
 using ICSharpCode.AvalonEdit.Rendering;
 
@@ -29,7 +30,13 @@ namespace ICSharpCode.AvalonEdit.Editing
         public int Offset
         {
             get => _textBox.CaretIndex;
-            set => _textBox.CaretIndex = value;
+            // As in AvalonEdit, the caret put at either end of the selection keeps the selection;
+            // TextBox.CaretIndex would collapse it.
+            set
+            {
+                if (value != _textBox.SelectionStart && value != _textBox.SelectionStart + _textBox.SelectionLength)
+                    _textBox.CaretIndex = value;
+            }
         }
     }
 }

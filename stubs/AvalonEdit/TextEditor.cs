@@ -20,7 +20,9 @@ public class TextEditor : Control
         AcceptsTab = true,
         TextWrapping = TextWrapping.NoWrap,
         HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
-        VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+        VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+        // A search match stays marked while the log search window has the focus.
+        IsInactiveSelectionHighlightEnabled = true
     };
 
     public TextEditor()

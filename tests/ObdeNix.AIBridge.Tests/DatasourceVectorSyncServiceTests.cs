@@ -101,6 +101,24 @@ public sealed class DatasourceVectorSyncServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task SyncPromptAsync_IndexesAnExcelDatasource()
+    {
+        _prompt.DataSources = new List<PromptDataSourceInfo>
+        {
+            Datasource("Excel", "excel", new ExcelDatasourceInfo
+            {
+                FileLocation = Path.Combine(AppContext.BaseDirectory, "Data", "cars.xlsx"),
+                Fields = { new ExcelFieldInfo { IsSelected = true, FieldName = "model" }, new ExcelFieldInfo { IsSelected = true, FieldName = "color" } }
+            })
+        };
+        PromptSetting.Instance.ReplaceAll(new[] { _prompt });
+
+        await DatasourceVectorSyncService.Instance.SyncPromptAsync(_prompt, CancellationToken.None);
+
+        Assert.Equal(new[] { "cars.xlsx:Camry,white", "cars.xlsx:City,red" }, Indexed("excel"));
+    }
+
+    [Fact]
     public async Task SyncPromptAsync_IndexesAMongoDbDatasourceAndReembedsOnlyTheChangedDocument()
     {
         _server.Mongo.Insert("shop", "cars", new[]

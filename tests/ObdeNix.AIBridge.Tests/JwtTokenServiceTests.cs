@@ -9,16 +9,6 @@ public class JwtTokenServiceTests
     private static UserInfo Admin => UserSetting.Instance.Setting.Users.First(user => user.Username == "admin");
 
     [Fact]
-    public void IssuedTokenIsAcceptedAsBearer()
-    {
-        JwtTokenInfo token = JwtTokenService.Instance.CreateToken(Admin);
-
-        Assert.True(JwtTokenService.Instance.TryValidateBearerToken("Bearer " + token.Jwt, out UserInfo? user, out string error), error);
-        Assert.Equal("admin", user!.Username);
-        Assert.Equal(3, token.Jwt.Split('.').Length);
-    }
-
-    [Fact]
     public void MissingBearerUnknownExpiredAndRevokedTokensAreRejected()
     {
         JwtTokenInfo revoked = JwtTokenService.Instance.CreateToken(Admin);

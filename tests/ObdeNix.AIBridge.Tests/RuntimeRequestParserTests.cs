@@ -29,6 +29,17 @@ public sealed class RuntimeRequestParserTests
     }
 
     [Fact]
+    public async Task JsonBody_DateTimeStringsAreKeptAsSent()
+    {
+        var data = await ParseAsync("", "application/json",
+            "{\"from\":\"2024-06-01T10:00:00\",\"to\":\"2024-06-30T18:30:00+07:00\",\"history\":[{\"role\":\"user\",\"content\":\"2024-06-30T18:30:00+07:00\"}]}");
+
+        Assert.Equal("2024-06-01T10:00:00", data.Parameters["from"]);
+        Assert.Equal("2024-06-30T18:30:00+07:00", data.Parameters["to"]);
+        Assert.Equal("2024-06-30T18:30:00+07:00", data.ChatHistory.Single().Content);
+    }
+
+    [Fact]
     public async Task Form_ValuesBecomeParameters()
     {
         var data = await ParseAsync("?message=from query", "application/x-www-form-urlencoded", "message=from+form&code=7");

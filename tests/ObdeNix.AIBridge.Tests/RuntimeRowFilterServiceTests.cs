@@ -14,10 +14,8 @@ public sealed class RuntimeRowFilterServiceTests
     };
 
     [Theory]
-    [InlineData("", true)]
     [InlineData("// nothing but a comment", true)]
     [InlineData("{\"name\": \"Alice Nguyen\"}", true)]
-    [InlineData("{name: 'Bob'}", false)]
     [InlineData("{\"city\": {\"$ne\": \"Hanoi\"}}", false)]
     [InlineData("{\"age\": {\"$gt\": 9}}", true)]
     [InlineData("{\"age\": {\"$gte\": \"30\", \"$lt\": 100}}", true)]

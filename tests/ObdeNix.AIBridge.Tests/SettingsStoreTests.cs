@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using ObdeNix.AIBridge.Configurations;
 
 namespace ObdeNix.AIBridge.Tests;
@@ -58,6 +59,31 @@ public class SettingsStoreTests
         finally
         {
             WebServerSetting.Instance.Update(original);
+        }
+    }
+
+    [Fact]
+    public void ChangeSettingPath_MovesTheSettingsAndTheyAreReadFromTheNewFolder()
+    {
+        string defaultPath = AppPathSetting.Instance.SettingPath;
+        string newPath = Path.Combine(TestSettingsFolder.Root, "moved", "ObdeNix.AIBridge");
+        List<PromptGroupInfo> original = GroupSetting.Instance.Setting.Groups.ToList();
+        GroupSetting.Instance.ReplaceAll(new[] { new PromptGroupInfo { Name = "Moved" } });
+        // Pooled connections of the vector index would keep its database file open.
+        SqliteConnection.ClearAllPools();
+        try
+        {
+            AppPathSetting.Instance.ChangeSettingPath(Path.Combine(TestSettingsFolder.Root, "moved"));
+
+            Assert.True(File.Exists(Path.Combine(newPath, "groups.json")));
+            Assert.False(File.Exists(Path.Combine(defaultPath, "groups.json")));
+            Assert.Equal(newPath, Reload<AppPathSetting>().SettingPath);
+            Assert.Equal("Moved", Assert.Single(Reload<GroupSetting>().Setting.Groups).Name);
+        }
+        finally
+        {
+            AppPathSetting.Instance.ChangeSettingPath(defaultPath);
+            GroupSetting.Instance.ReplaceAll(original);
         }
     }
 }

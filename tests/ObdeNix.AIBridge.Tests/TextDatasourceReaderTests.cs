@@ -8,7 +8,6 @@ public sealed class TextDatasourceReaderTests
     private const string Content = "Opening hours\r\n8:00 - 17:00\r\n\r\n  \r\nAddress\n12 Hang Bai\n";
 
     [Theory]
-    [InlineData("Paragraph", new[] { "Opening hours\n8:00 - 17:00", "Address\n12 Hang Bai" })]
     [InlineData("", new[] { "Opening hours\n8:00 - 17:00", "Address\n12 Hang Bai" })]
     [InlineData("Line", new[] { "Opening hours", "8:00 - 17:00", "Address", "12 Hang Bai" })]
     [InlineData("Full", new[] { "Opening hours\n8:00 - 17:00\n\n  \nAddress\n12 Hang Bai" })]

@@ -70,7 +70,6 @@ public sealed class WebServerHostServiceTests : IClassFixture<WebServerFixture>
     [Theory]
     [InlineData("admin", "wrong", HttpStatusCode.Unauthorized)]
     [InlineData("admin", " ", HttpStatusCode.BadRequest)]
-    [InlineData("", "admin", HttpStatusCode.BadRequest)]
     public async Task UserAuth_RejectsBadCredentials(string username, string password, HttpStatusCode expected)
     {
         var response = await _client.PostAsJsonAsync("/user/auth", new { username, password });

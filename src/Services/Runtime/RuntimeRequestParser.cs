@@ -1,6 +1,7 @@
 using System.IO;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ObdeNix.AIBridge.Services.Runtime;
@@ -75,7 +76,7 @@ public sealed class RuntimeRequestParser
 
         try
         {
-            var json = JObject.Parse(trimmedBody);
+            var json = JsonConvert.DeserializeObject<JObject>(trimmedBody, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })!;
             foreach (var property in json.Properties())
             {
                 // String values are stored unquoted; nested objects and arrays are stored as
