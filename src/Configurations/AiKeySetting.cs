@@ -48,6 +48,7 @@ namespace ObdeNix.AIBridge.Configurations
             {
                 Directory.CreateDirectory(AppDataDirectory);
                 var json = JsonConvert.SerializeObject(Setting, Formatting.Indented);
+                UnreadableSettingFiles.KeepBeforeWrite(AiKeyFilePath);
                 // The whole file is rewritten each time. Errors are swallowed, so the in-memory
                 // list can differ from what is on disk.
                 File.WriteAllText(AiKeyFilePath, json);
@@ -74,6 +75,7 @@ namespace ObdeNix.AIBridge.Configurations
             }
             catch
             {
+                UnreadableSettingFiles.Add(AiKeyFilePath);
                 return new AiKeySettingData();
             }
         }

@@ -56,20 +56,15 @@ namespace ObdeNix.AIBridge.Configurations
         {
             try
             {
+                // A missing file or a blank id leaves ClientId blank, so GetClientId creates the id
+                // and saves it.
                 if (!File.Exists(ClientFilePath))
                 {
-                    return CreateDefaultSetting();
+                    return new AppClientSettingData();
                 }
 
                 var setting = JsonConvert.DeserializeObject<AppClientSettingData>(File.ReadAllText(ClientFilePath))
-                    ?? CreateDefaultSetting();
-
-                // Load never returns a blank ClientId. An id generated here exists only in memory
-                // until Save runs.
-                if (string.IsNullOrWhiteSpace(setting.ClientId))
-                {
-                    setting.ClientId = Guid.NewGuid().ToString();
-                }
+                    ?? new AppClientSettingData();
 
                 return setting;
             }

@@ -145,10 +145,8 @@ public sealed class AppPathSetting
             ? DefaultSettingPath
             : Environment.ExpandEnvironmentVariables(path.Trim());
 
-        var fullPath = Path.GetFullPath(expandedPath).TrimEnd(
-            Path.DirectorySeparatorChar,
-            Path.AltDirectorySeparatorChar
-        );
+        // A drive root keeps its separator, so "D:\" becomes "D:\ObdeNix.AIBridge".
+        var fullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(expandedPath));
 
         if (!string.Equals(
                 Path.GetFileName(fullPath),

@@ -45,6 +45,7 @@ namespace ObdeNix.AIBridge.Configurations
             {
                 Directory.CreateDirectory(AppDataDirectory);
                 var json = JsonConvert.SerializeObject(Setting, Formatting.Indented);
+                UnreadableSettingFiles.KeepBeforeWrite(SettingFilePath);
                 File.WriteAllText(SettingFilePath, json);
             }
             catch
@@ -102,6 +103,7 @@ namespace ObdeNix.AIBridge.Configurations
             }
             catch
             {
+                UnreadableSettingFiles.Add(SettingFilePath);
                 // A parse failure falls back to the defaults: no start with Windows, minimize to
                 // tray on close, 30 minutes.
                 return CreateDefaultSetting();

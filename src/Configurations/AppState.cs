@@ -44,6 +44,7 @@ public sealed class AppState
         }
         catch
         {
+            UnreadableSettingFiles.Add(StateFilePath);
             return new AppState();
         }
     }
@@ -64,6 +65,7 @@ public sealed class AppState
                 Formatting.Indented
             );
 
+            UnreadableSettingFiles.KeepBeforeWrite(StateFilePath);
             File.WriteAllText(
                 StateFilePath, json);
         }

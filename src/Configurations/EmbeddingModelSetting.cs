@@ -69,6 +69,7 @@ public sealed class EmbeddingModelSetting
                 Formatting.Indented
             );
 
+            UnreadableSettingFiles.KeepBeforeWrite(EmbeddingModelFilePath);
             File.WriteAllText(EmbeddingModelFilePath, json);
         }
         catch
@@ -92,6 +93,7 @@ public sealed class EmbeddingModelSetting
         }
         catch
         {
+            UnreadableSettingFiles.Add(EmbeddingModelFilePath);
             return new EmbeddingModelSettingData();
         }
     }

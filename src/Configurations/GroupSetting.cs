@@ -174,6 +174,7 @@ namespace ObdeNix.AIBridge.Configurations
             {
                 Directory.CreateDirectory(AppDataDirectory);
                 string json = JsonConvert.SerializeObject(Setting, Formatting.Indented);
+                UnreadableSettingFiles.KeepBeforeWrite(GroupFilePath);
                 File.WriteAllText(GroupFilePath, json);
             }
             catch
@@ -196,6 +197,7 @@ namespace ObdeNix.AIBridge.Configurations
             }
             catch
             {
+                UnreadableSettingFiles.Add(GroupFilePath);
                 return new GroupSettingData();
             }
         }

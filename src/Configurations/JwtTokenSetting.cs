@@ -11,6 +11,8 @@ namespace ObdeNix.AIBridge.Configurations
     {
         private static JwtTokenSetting? _instance;
 
+        private static readonly object _instanceLock = new object();
+
         private readonly object _lock = new object();
 
         private JwtTokenSetting()
@@ -25,12 +27,17 @@ namespace ObdeNix.AIBridge.Configurations
         {
             get
             {
-                if (_instance == null)
+                // Locked so that two threads touching Instance first at the same moment share one
+                // instance.
+                lock (_instanceLock)
                 {
-                    _instance = new JwtTokenSetting();
-                }
+                    if (_instance == null)
+                    {
+                        _instance = new JwtTokenSetting();
+                    }
 
-                return _instance;
+                    return _instance;
+                }
             }
         }
 
@@ -117,6 +124,7 @@ namespace ObdeNix.AIBridge.Configurations
             {
                 Directory.CreateDirectory(AppDataDirectory);
                 string json = JsonConvert.SerializeObject(Setting, Formatting.Indented);
+                UnreadableSettingFiles.KeepBeforeWrite(JwtTokenFilePath);
                 File.WriteAllText(JwtTokenFilePath, json);
             }
             catch
@@ -152,6 +160,7 @@ namespace ObdeNix.AIBridge.Configurations
             }
             catch
             {
+                UnreadableSettingFiles.Add(JwtTokenFilePath);
                 return CreateDefaultSetting();
             }
         }

@@ -9,6 +9,8 @@ namespace ObdeNix.AIBridge.Configurations
     {
         private static PromptSetting? _instance;
 
+        private static readonly object _instanceLock = new object();
+
         private readonly object _lock = new object();
 
         private PromptSetting()
@@ -20,12 +22,17 @@ namespace ObdeNix.AIBridge.Configurations
         {
             get
             {
-                if (_instance == null)
+                // Locked so that two threads touching Instance first at the same moment share one
+                // instance.
+                lock (_instanceLock)
                 {
-                    _instance = new PromptSetting();
-                }
+                    if (_instance == null)
+                    {
+                        _instance = new PromptSetting();
+                    }
 
-                return _instance;
+                    return _instance;
+                }
             }
         }
 
@@ -126,6 +133,7 @@ namespace ObdeNix.AIBridge.Configurations
             {
                 Directory.CreateDirectory(AppDataDirectory);
                 string json = JsonConvert.SerializeObject(Setting, Formatting.Indented);
+                UnreadableSettingFiles.KeepBeforeWrite(PromptFilePath);
                 File.WriteAllText(PromptFilePath, json);
             }
             catch
@@ -149,6 +157,7 @@ namespace ObdeNix.AIBridge.Configurations
             }
             catch
             {
+                UnreadableSettingFiles.Add(PromptFilePath);
                 return new PromptSettingData();
             }
         }

@@ -10,6 +10,8 @@ namespace ObdeNix.AIBridge.Configurations
     {
         private static UserSetting? _instance;
 
+        private static readonly object _instanceLock = new object();
+
         private readonly object _lock = new object();
 
         private UserSetting()
@@ -21,12 +23,17 @@ namespace ObdeNix.AIBridge.Configurations
         {
             get
             {
-                if (_instance == null)
+                // Locked so that two threads touching Instance first at the same moment share one
+                // instance.
+                lock (_instanceLock)
                 {
-                    _instance = new UserSetting();
-                }
+                    if (_instance == null)
+                    {
+                        _instance = new UserSetting();
+                    }
 
-                return _instance;
+                    return _instance;
+                }
             }
         }
 
@@ -68,6 +75,7 @@ namespace ObdeNix.AIBridge.Configurations
             {
                 Directory.CreateDirectory(AppDataDirectory);
                 string json = JsonConvert.SerializeObject(Setting, Formatting.Indented);
+                UnreadableSettingFiles.KeepBeforeWrite(UserFilePath);
                 File.WriteAllText(UserFilePath, json);
             }
             catch
@@ -92,6 +100,7 @@ namespace ObdeNix.AIBridge.Configurations
             }
             catch
             {
+                UnreadableSettingFiles.Add(UserFilePath);
                 return CreateDefaultSetting();
             }
         }

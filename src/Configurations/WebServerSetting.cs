@@ -54,6 +54,7 @@ namespace ObdeNix.AIBridge.Configurations
             {
                 Directory.CreateDirectory(AppDataDirectory);
                 string json = JsonConvert.SerializeObject(Setting, Formatting.Indented);
+                UnreadableSettingFiles.KeepBeforeWrite(WebServerFilePath);
                 File.WriteAllText(WebServerFilePath, json);
             }
             catch
@@ -75,6 +76,7 @@ namespace ObdeNix.AIBridge.Configurations
             }
             catch
             {
+                UnreadableSettingFiles.Add(WebServerFilePath);
                 return new WebServerSettingData();
             }
         }

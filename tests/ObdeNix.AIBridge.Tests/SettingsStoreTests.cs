@@ -47,6 +47,52 @@ public class SettingsStoreTests
     }
 
     [Fact]
+    public void UnreadableUsersAndPromptsFilesAreKeptBeforeTheFirstSaveOverwritesThem()
+    {
+        string users = Path.Combine(AppPathSetting.Instance.SettingPath, "users.json");
+        string prompts = Path.Combine(AppPathSetting.Instance.SettingPath, "prompts.json");
+        try
+        {
+            File.WriteAllText(users, "{\"Users\": [{\"Username\": \"ann\",");
+            File.WriteAllText(prompts, "{\"Prompts\": [{\"Name\": \"Orders\",");
+
+            UserSetting loadedUsers = Reload<UserSetting>();
+            Assert.Equal("admin", Assert.Single(loadedUsers.Setting.Users).Username);
+            loadedUsers.Save();
+            Reload<PromptSetting>().AddPrompt(new PromptInfo { Name = "New" });
+
+            Assert.Equal("{\"Users\": [{\"Username\": \"ann\",", File.ReadAllText(users + ".bak"));
+            Assert.Equal("{\"Prompts\": [{\"Name\": \"Orders\",", File.ReadAllText(prompts + ".bak"));
+            Assert.Equal("New", Assert.Single(Reload<PromptSetting>().Setting.Prompts).Name);
+        }
+        finally
+        {
+            UserSetting.Instance.Save();
+            PromptSetting.Instance.Save();
+            File.Delete(users + ".bak");
+            File.Delete(prompts + ".bak");
+        }
+    }
+
+    [Fact]
+    public void ClientIdMadeWithoutAFileIsSavedAndStaysTheSame()
+    {
+        File.Delete(Path.Combine(AppPathSetting.Instance.SettingPath, "client.json"));
+
+        string clientId = Reload<AppClientSetting>().GetClientId();
+
+        Assert.Equal(clientId, Reload<AppClientSetting>().GetClientId());
+    }
+
+    [Fact]
+    public void ARootFolderAsSettingPathGetsTheAppFolderUnderIt()
+    {
+        string root = Path.GetPathRoot(TestSettingsFolder.Root)!;
+
+        Assert.Equal(Path.Combine(root, "ObdeNix.AIBridge"), AppPathSetting.NormalizeSettingPath(root));
+    }
+
+    [Fact]
     public void WebServerUrlIsSavedAndLoaded()
     {
         WebServerInfo original = WebServerSetting.Instance.Setting.WebServer;
