@@ -25,6 +25,7 @@ namespace ObdeNix.AIBridge.ViewModels
         private bool _isConnectionTestSuccessful;
         private bool _isStepTwoVisible;
         private bool _enableAggregation;
+        private bool _isLoadingFields;
         private CsvFieldViewModel? _selectedField;
         private readonly RelayCommand _testConnectionCommand;
         private readonly RelayCommand _nextCommand;
@@ -583,9 +584,15 @@ namespace ObdeNix.AIBridge.ViewModels
         private async void Next()
         {
             // The fields are read before switching steps, so step two opens with the refreshed
-            // columns. If reading fails, Fields stays empty apart from the restored earlier
-            // fields, and the error is shown.
+            // columns. If reading fails, Fields keeps the earlier fields, and the error is shown. A
+            // second press while the fields are still being read is ignored, so two reads never
+            // fill the list at once.
+            if (_isLoadingFields)
+                return;
+
+            _isLoadingFields = true;
             await LoadFieldsAsync();
+            _isLoadingFields = false;
             SetStep(false);
         }
 
@@ -775,6 +782,13 @@ namespace ObdeNix.AIBridge.ViewModels
                 .GroupBy(field => field.FieldName, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 
+            // Clear raises Reset without the old items, so their handlers are detached here; the
+            // fields put back below are subscribed again as they are added.
+            foreach (var field in existingFieldSnapshot)
+            {
+                field.PropertyChanged -= FieldPropertyChanged;
+            }
+
             Fields.Clear();
             ErrorMessage = string.Empty;
 
@@ -800,6 +814,8 @@ namespace ObdeNix.AIBridge.ViewModels
             catch (Exception ex)
             {
                 ErrorMessage = ex.Message;
+                // The earlier fields are put back, so a failed read does not lose them on save.
+                AppendMissingExistingFields(existingFieldSnapshot);
             }
         }
 

@@ -24,6 +24,7 @@ public sealed class ExcelDatasourceViewModel : ViewModelBase
     private bool _noHeader;
     private bool _isStepTwoVisible;
     private bool _enableAggregation;
+    private bool _isLoadingFields;
     private bool _omitEmptyFieldsWithoutDescription = true;
     private bool _isStepOneVisible = true;
     private ExcelFieldViewModel? _selectedField;
@@ -455,7 +456,16 @@ public sealed class ExcelDatasourceViewModel : ViewModelBase
     /// </summary>
     private async void Next()
     {
+        // A second press while the fields are still being read is ignored, so two reads never fill
+        // the list at once.
+        if (_isLoadingFields)
+        {
+            return;
+        }
+
+        _isLoadingFields = true;
         await LoadFieldsAsync();
+        _isLoadingFields = false;
         SetStep(showStepOne: false);
     }
 
@@ -654,8 +664,14 @@ public sealed class ExcelDatasourceViewModel : ViewModelBase
             .GroupBy(field => field.FieldName, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 
-        // Fields are cleared before the read, so if reading throws, the list stays empty and only
-        // the error message is shown.
+        // Fields are cleared before the read and put back if reading throws. Clear raises Reset
+        // without the old items, so their handlers are detached here; the fields put back are
+        // subscribed again as they are added.
+        foreach (var field in existingFieldSnapshot)
+        {
+            field.PropertyChanged -= FieldPropertyChanged;
+        }
+
         Fields.Clear();
         ErrorMessage = string.Empty;
 
@@ -681,6 +697,7 @@ public sealed class ExcelDatasourceViewModel : ViewModelBase
         catch (Exception ex)
         {
             ErrorMessage = ex.Message;
+            AppendMissingExistingFields(existingFieldSnapshot);
         }
     }
 

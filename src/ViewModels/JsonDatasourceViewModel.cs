@@ -29,6 +29,7 @@ namespace ObdeNix.AIBridge.ViewModels
         private bool _isStepOneVisible = true;
         private bool _isStepTwoVisible;
         private bool _enableAggregation;
+        private bool _isLoadingFields;
         private string _fileLocation = string.Empty;
         private string _rootPath = string.Empty;
         private string _folderLevel = "1";
@@ -404,7 +405,16 @@ namespace ObdeNix.AIBridge.ViewModels
         /// </summary>
         private async void Next()
         {
+            // A second press while the fields are still being read is ignored, so two reads never
+            // fill the list at once.
+            if ( _isLoadingFields )
+            {
+                return;
+            }
+
+            _isLoadingFields = true;
             await LoadFieldsAsync();
+            _isLoadingFields = false;
             SetStep( false );
         }
 
@@ -605,7 +615,13 @@ namespace ObdeNix.AIBridge.ViewModels
 
             // Fields stays empty while the background read runs. It is filled again only after the
             // await, which resumes on the UI context, so the bound collection is never changed
-            // from the worker thread.
+            // from the worker thread. Clear raises Reset without the old items, so their handlers
+            // are detached here; the fields put back below are subscribed again as they are added.
+            foreach ( var field in existingFieldSnapshot )
+            {
+                field.PropertyChanged -= FieldPropertyChanged;
+            }
+
             Fields.Clear();
             ErrorMessage = string.Empty;
 
@@ -632,9 +648,10 @@ namespace ObdeNix.AIBridge.ViewModels
             }
             catch ( Exception ex )
             {
-                // On failure, Fields has already been cleared and only the message is shown. Next
-                // still switches to step two afterwards.
+                // On failure the earlier fields are put back and the message is shown. Next still
+                // switches to step two afterwards.
                 ErrorMessage = ex.Message;
+                AppendMissingExistingFields( existingFieldSnapshot );
             }
         }
 

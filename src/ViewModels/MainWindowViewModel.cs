@@ -658,27 +658,16 @@ public sealed class MainWindowViewModel : ViewModelBase
 
     private void PromptRuntimeLogService_LogWritten(object? sender, PromptRuntimeLogEventArgs e)
     {
-        var tab = PromptTabs.FirstOrDefault(item => item.Id == e.PromptId);
-        if (tab is null)
-        {
-            return;
-        }
-
-        // The services may raise these events off the UI thread, so the tab update is marshalled
-        // to the dispatcher. The lookup itself still runs on the caller's thread.
+        // The services may raise these events off the UI thread, so the tab lookup and update are
+        // marshalled to the dispatcher, where PromptTabs is changed.
         System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
-            tab.AppendRuntimeLog(e.Message, e.Timestamp));
+            PromptTabs.FirstOrDefault(item => item.Id == e.PromptId)?.AppendRuntimeLog(e.Message, e.Timestamp));
     }
 
     private void DatasourceVectorSyncService_ProgressChanged(object? sender, DatasourceVectorSyncProgressEventArgs e)
     {
-        var tab = PromptTabs.FirstOrDefault(item => item.Id == e.PromptId);
-        if (tab is null)
-        {
-            return;
-        }
-
-        System.Windows.Application.Current.Dispatcher.BeginInvoke(() => tab.UpdateSyncProgress(e));
+        System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
+            PromptTabs.FirstOrDefault(item => item.Id == e.PromptId)?.UpdateSyncProgress(e));
     }
 
     private void Logout()
@@ -935,7 +924,7 @@ public sealed class MainWindowViewModel : ViewModelBase
     {
         // The splitter width is captured before leaving the vertical layout, because the
         // horizontal branch sets GroupTabWidth to zero and the dragged width would be lost.
-        if (!isVerticalLayout)
+        if (!isVerticalLayout && IsVerticalLayout)
         {
             UpdateSavedGroupTabWidth();
         }

@@ -653,8 +653,8 @@ public sealed class SettingViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// Exceptions from the action are swallowed here, and the visible state is only resynced from
-    /// the host service. A failed start or stop therefore shows no message, and any
-    /// SaveWebServerSetting call after the failing await never runs.
+    /// the host service. A failed start or stop therefore shows only the host's log line in the
+    /// window, and any SaveWebServerSetting call after the failing await never runs.
     /// </summary>
     private async Task RunWebServerActionAsync(Func<Task> action)
     {
@@ -738,9 +738,8 @@ public sealed class SettingViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// An async void is required by the command. If SaveCurrent throws, the error is shown and the
-    /// window stays open. Server start failures are swallowed further down, so the window closes
-    /// anyway.
+    /// An async void is required by the command. If SaveCurrent or the server restart throws, the
+    /// error is shown and the window stays open.
     /// </summary>
     private async void Save()
     {
@@ -837,16 +836,23 @@ public sealed class SettingViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        await RunWebServerActionAsync(async () =>
+        // The old listener must be stopped before the new one starts, since both may bind the
+        // same port. If StartAsync throws, the server stays stopped: RefreshWebServerState shows
+        // that, the stored flag is reset, and the error goes on to Save, which shows it and keeps
+        // the window open.
+        try
         {
-            // The old listener must be stopped before the new one starts, since both may bind the
-            // same port. If StartAsync throws, the server stays stopped, RefreshWebServerState
-            // shows that, and Save still closes the window.
             await _webServerHostService.StopAsync();
             await _webServerHostService.StartAsync(desiredSetting);
             RefreshWebServerState();
             SaveWebServerSetting(isRunning: true);
-        });
+        }
+        catch
+        {
+            RefreshWebServerState();
+            SaveWebServerSetting(isRunning: IsWebServerRunning);
+            throw;
+        }
     }
 
     /// <summary>
