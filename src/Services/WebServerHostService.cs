@@ -90,7 +90,16 @@ namespace ObdeNix.AIBridge.Services
                     app,
                     WriteLog);
 
-                await app.StartAsync();
+                try
+                {
+                    await app.StartAsync();
+                }
+                catch
+                {
+                    // A server that failed to start is released, listeners included.
+                    await app.DisposeAsync();
+                    throw;
+                }
 
                 _app = app;
                 CurrentUrl = url;

@@ -119,6 +119,45 @@ public sealed class DatasourceVectorSyncServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task SyncPromptAsync_EmbedsTheLineTextOfAByteSizeCsv()
+    {
+        var notesFile = Path.Combine(_folder, "notes.csv");
+        File.WriteAllText(notesFile, "Honda City is red\n");
+        _prompt.DataSources = new List<PromptDataSourceInfo>
+        {
+            Datasource("CSV", "csv", new CsvDatasourceInfo
+            {
+                FileLocation = notesFile,
+                Delimiter = "Byte size",
+                Fields = { new CsvFieldInfo { IsSelected = true, FieldName = "1" } }
+            })
+        };
+        PromptSetting.Instance.ReplaceAll(new[] { _prompt });
+
+        await DatasourceVectorSyncService.Instance.SyncPromptAsync(_prompt, CancellationToken.None);
+
+        VectorDocument document = Assert.Single(VectorDatabaseService.Instance.Search(_prompt.Id, _model.Id, OpenAiStandIn.Embed("car"), 100));
+        Assert.Contains("content: Honda City is red", document.Content);
+    }
+
+    [Fact]
+    public async Task SyncPromptAsync_StoppedDuringTheLastEmbeddingBatch_WritesNoSourceMetadata()
+    {
+        // This embeddings address takes the connection and never answers, so the one batch is
+        // still in flight when the sync is stopped.
+        using var silentServer = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silentServer.Start();
+        EmbeddingModelSetting.Instance.ReplaceAll(new[] { EmbeddingClientTests.Model("sk-test", $"http://{silentServer.LocalEndpoint}/v1") });
+        _prompt.DataSources = new List<PromptDataSourceInfo> { Datasource("Text", "text", new TextDatasourceInfo { Content = "Honda City is red." }) };
+        PromptSetting.Instance.ReplaceAll(new[] { _prompt });
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => DatasourceVectorSyncService.Instance.SyncPromptAsync(_prompt, stop.Token));
+
+        Assert.Empty(VectorDatabaseService.Instance.GetSourceKeys(_prompt.Id, "text"));
+    }
+
+    [Fact]
     public async Task SyncPromptAsync_IndexesAMongoDbDatasourceAndReembedsOnlyTheChangedDocument()
     {
         _server.Mongo.Insert("shop", "cars", new[]

@@ -12,7 +12,7 @@ public class SecretUsageScannerTests
         string folder = Path.Combine(AppPathSetting.Instance.SettingPath, "prompt-settings", "Scan" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         string file = Path.Combine(folder, "keys.json");
-        File.WriteAllText(file, "{\"keys\":[\"a\",\"%API_KEY%\",\"b\"],\"other\":\"%API_KEYS%\"}");
+        File.WriteAllText(file, "{\"password\":\"%API_KEY%\",\"keys\":[\"a\",\"%API_KEY%\",\"b\"],\"other\":\"%API_KEYS%\",\"token\": \"%API_KEY%\"}");
         var scanner = new SecretUsageScanner();
         try
         {
@@ -21,7 +21,7 @@ public class SecretUsageScannerTests
 
             scanner.RemoveSecretReferences("API_KEY");
 
-            Assert.Equal("{\"keys\":[\"a\",\"b\"],\"other\":\"%API_KEYS%\"}", File.ReadAllText(file));
+            Assert.Equal("{\"password\":\"\",\"keys\":[\"a\",\"b\"],\"other\":\"%API_KEYS%\",\"token\": \"\"}", File.ReadAllText(file));
             Assert.Empty(scanner.FindUsages("API_KEY"));
         }
         finally

@@ -41,9 +41,9 @@ public sealed class DatasourceRuntimeContextBuilder
                 (message) => _logService.Log(prompt, message),
                 LocalizationService.Format("RuntimeDatasourceLoadingStarted", "Loading datasource. RequestId={0}; Name={1}; Type={2}.", requestData.RequestId, datasource.Name, datasource.Type),
                 (elapsedMilliseconds) => LocalizationService.Format("RuntimeDatasourceLoadingCompleted", "Datasource loaded. RequestId={0}; Name={1}; Type={2}; Duration={3} ms; Candidates={4}; Selected={5}.", requestData.RequestId, datasource.Name, datasource.Type, elapsedMilliseconds, completedContext?.CandidateRowCount ?? 0, completedContext?.SelectedRowCount ?? 0));
-            // BuildDatasourceAsync catches its own exceptions and returns a context carrying
-            // Error. One failing datasource therefore never stops the loop, and every enabled
-            // datasource yields exactly one context, in configuration order.
+            // BuildDatasourceAsync catches its own exceptions, except a cancelled request, and
+            // returns a context carrying Error. One failing datasource therefore never stops the
+            // loop, and every enabled datasource yields exactly one context, in configuration order.
             DatasourceRuntimeContext context = await BuildDatasourceAsync(datasource, requestData, retrievalOptions, cancellationToken);
             completedContext = context;
             contexts.Add(context);
@@ -92,10 +92,11 @@ public sealed class DatasourceRuntimeContextBuilder
             }
             return CreateInvalidContext(datasource, $"Datasource type '{datasource.Type}' is not supported yet.");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             // Every exception from settings conversion, file access or the query becomes the
-            // context's Error text rather than propagating to the caller.
+            // context's Error text rather than propagating to the caller; a cancelled request is
+            // passed up.
             return CreateInvalidContext(datasource, ex.Message);
         }
     }

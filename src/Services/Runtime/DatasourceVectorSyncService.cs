@@ -789,10 +789,11 @@ namespace ObdeNix.AIBridge.Services.Runtime
                 _vectorDatabase.UpsertDocuments(indexable);
                 return (indexable.Count, failed);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
             {
-                // Cancellation inside a batch is swallowed and the whole batch counts as failed.
-                // The callers' own token checks then stop the loop.
+                // A cancellation that is not this sync's own is swallowed and the whole batch
+                // counts as failed. A Stop is passed up, so a source whose last batch was cut
+                // short gets no metadata and is rebuilt on the next pass.
                 return (0, documents.Count);
             }
         }
@@ -1168,6 +1169,9 @@ namespace ObdeNix.AIBridge.Services.Runtime
             if (string.Equals(delimiterMode, "Full", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(delimiterMode, "Byte size", StringComparison.OrdinalIgnoreCase))
             {
+                // The rows hold only "content", so the text is built from that field alone; a
+                // selected "content" field keeps its description.
+                List<FieldRuntimeContext> contentFields = new() { fields.FirstOrDefault(field => string.Equals(field.Name, "content", StringComparison.OrdinalIgnoreCase)) ?? new FieldRuntimeContext { Name = "content" } };
                 int fullRowIndex = 0;
                 foreach (string line in File.ReadLines(file, GetCsvEncoding(info)))
                 {
@@ -1184,7 +1188,7 @@ namespace ObdeNix.AIBridge.Services.Runtime
                         continue;
                     }
 
-                    yield return CreateDocument(prompt, datasource, file, fullRowIndex.ToString(), row, fields);
+                    yield return CreateDocument(prompt, datasource, file, fullRowIndex.ToString(), row, contentFields);
                     fullRowIndex++;
                 }
 

@@ -346,9 +346,11 @@ namespace ObdeNix.AIBridge.Services.Runtime
             if (maxRows.HasValue && maxRows.Value > 0)
             {
                 // $limit is appended only when no stage is already a $limit, so an existing $limit
-                // placed earlier in the pipeline is left as it is.
+                // placed earlier in the pipeline is left as it is. Nothing may follow a final $out
+                // or $merge, so such a pipeline gets none.
                 var hasLimit = result.Any(stage => stage.ElementCount == 1 && stage.Names.Contains("$limit"));
-                if (!hasLimit)
+                var endsWithWrite = result.Count > 0 && (result[^1].Contains("$out") || result[^1].Contains("$merge"));
+                if (!hasLimit && !endsWithWrite)
                 {
                     result.Add(new BsonDocument("$limit", maxRows.Value));
                 }

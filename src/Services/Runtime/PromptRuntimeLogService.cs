@@ -177,7 +177,14 @@ namespace ObdeNix.AIBridge.Services.Runtime
                     var info = new FileInfo(file);
                     if (info.LastWriteTimeUtc < cutoff)
                     {
-                        info.Delete();
+                        // A locked file is skipped, so the rest of the pass still runs.
+                        try
+                        {
+                            info.Delete();
+                        }
+                        catch
+                        {
+                        }
                     }
                 }
 

@@ -176,7 +176,8 @@ namespace ObdeNix.AIBridge.Services.Runtime
                     systemMessage = _templateService.Replace(prompt.SystemMessage, requestData.Parameters);
                     var promptText = _templateService.Replace(prompt.PromptText, requestData.Parameters);
                     // Placeholders are expanded after parameter replacement. A parameter value
-                    // that contains "<Name>" can therefore pull in a datasource.
+                    // that contains "<Name>" can therefore pull in an enabled datasource, but not a
+                    // disabled one.
                     systemMessage = await ReplaceDatasourcePlaceholdersAsync(prompt, systemMessage, requestData, cancellationToken);
                     promptText = await ReplaceDatasourcePlaceholdersAsync(prompt, promptText, requestData, cancellationToken);
                     userMessage = BuildPredictUserMessage(prompt, promptText, requestData, datasourceContexts);
@@ -488,13 +489,16 @@ namespace ObdeNix.AIBridge.Services.Runtime
                 return text;
 
             var replacements = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            // A disabled datasource is loaded only for a placeholder written in the prompt's own
+            // system message or prompt text, never for one that a request parameter brought in.
+            var writtenNames = DatasourcePlaceholderRegex.Matches(prompt.SystemMessage + "\n" + prompt.PromptText).Select(match => match.Groups["name"].Value.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Matches with blank names are skipped. A name that matches no datasource of the
             // prompt adds no replacement.
             foreach (var datasourceName in matches.Select(match => match.Groups["name"].Value.Trim()).Where(name => !string.IsNullOrWhiteSpace(name)).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 var datasource = prompt.DataSources.FirstOrDefault(item =>
                     string.Equals(item.Name, datasourceName, StringComparison.OrdinalIgnoreCase));
-                if (datasource == null)
+                if (datasource == null || !datasource.IsEnabled && !writtenNames.Contains(datasourceName))
                     continue;
 
                 var contexts = await BuildSingleDatasourceContextAsync(prompt, datasource, requestData, cancellationToken);
@@ -515,7 +519,7 @@ namespace ObdeNix.AIBridge.Services.Runtime
         /// <summary>
         /// Loads one datasource through the normal builder by wrapping a copy of it in a one-source
         /// copy of the prompt. The copy is forced to enabled, so a disabled source can still be
-        /// pulled in by a placeholder.
+        /// pulled in by a placeholder written in the prompt.
         /// </summary>
         private async Task<IReadOnlyList<DatasourceRuntimeContext>> BuildSingleDatasourceContextAsync(
             PromptInfo prompt,

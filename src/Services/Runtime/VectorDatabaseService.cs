@@ -279,6 +279,9 @@ WHERE prompt_id = $prompt_id
             }
 
             using var connection = OpenConnection();
+            // SQLite's own LOWER folds only ASCII letters; the terms are lowered by .NET, so the
+            // content is lowered the same way.
+            connection.CreateFunction("lower", (string? value) => value?.ToLowerInvariant(), isDeterministic: true);
             using var command = connection.CreateCommand();
             var datasourceParameterNames = new List<string>();
             var datasourceIndex = 0;

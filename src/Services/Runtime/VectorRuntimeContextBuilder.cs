@@ -174,7 +174,7 @@ namespace ObdeNix.AIBridge.Services.Runtime
                     Source = datasource.Source,
                     Description = datasource.Description,
                     RetrievalQuery = query,
-                    CandidateRowCount = totalRows,
+                    CandidateRowCount = candidateRows,
                     TotalRowCount = totalRows,
                     SelectedRowCount = documents.Count,
                     OmitEmptyFieldsWithoutDescription = GetOmitEmptyFieldsWithoutDescription(datasource),
@@ -336,7 +336,7 @@ namespace ObdeNix.AIBridge.Services.Runtime
 
                 return context;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 context.Error = ex.Message;
                 return context;

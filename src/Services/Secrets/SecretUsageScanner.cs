@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using ObdeNix.AIBridge.Configurations;
 
 namespace ObdeNix.AIBridge.Services.Secrets;
@@ -128,7 +129,7 @@ public sealed class SecretUsageScanner
                 {
                     yield return new SecretUsageLocation
                     {
-                        RelativePath = Path.GetRelativePath(basePath, file)
+                        RelativePath = Path.GetRelativePath(basePath, file).Replace(Path.DirectorySeparatorChar, '/')
                     };
                 }
             }
@@ -180,12 +181,14 @@ public sealed class SecretUsageScanner
     }
 
     /// <summary>
-    /// The comma forms go first so an array element and its separator vanish together; example:
-    /// ["a","%X%","b"] becomes ["a","b"]. The bare form then removes any remaining quoted token.
+    /// A property value becomes an empty string first, so the key keeps a value; example:
+    /// {"key":"%X%","b":1} becomes {"key":"","b":1}. The comma forms go next so an array element
+    /// and its separator vanish together; example: ["a","%X%","b"] becomes ["a","b"]. The bare form
+    /// then removes any remaining quoted token.
     /// </summary>
     private static string RemoveReferencesFromJson(string text, string token)
     {
-        return text
+        return Regex.Replace(text, "(:\\s*)\"" + Regex.Escape(token) + "\"", "$1\"\"")
             .Replace("\"" + token + "\",", string.Empty, StringComparison.Ordinal)
             .Replace(",\"" + token + "\"", string.Empty, StringComparison.Ordinal)
             .Replace("\"" + token + "\"", string.Empty, StringComparison.Ordinal);
