@@ -782,13 +782,6 @@ namespace ObdeNix.AIBridge.ViewModels
                 .GroupBy(field => field.FieldName, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 
-            // Clear raises Reset without the old items, so their handlers are detached here; the
-            // fields put back below are subscribed again as they are added.
-            foreach (var field in existingFieldSnapshot)
-            {
-                field.PropertyChanged -= FieldPropertyChanged;
-            }
-
             Fields.Clear();
             ErrorMessage = string.Empty;
 
@@ -1147,6 +1140,9 @@ namespace ObdeNix.AIBridge.ViewModels
             {
                 foreach (CsvFieldViewModel field in e.NewItems)
                 {
+                    // Clear raises Reset without the old items, so a field put back after it may
+                    // still hold the handler; it is detached first so it is attached only once.
+                    field.PropertyChanged -= FieldPropertyChanged;
                     field.PropertyChanged += FieldPropertyChanged;
                 }
             }

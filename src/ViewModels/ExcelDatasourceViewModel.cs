@@ -664,14 +664,7 @@ public sealed class ExcelDatasourceViewModel : ViewModelBase
             .GroupBy(field => field.FieldName, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 
-        // Fields are cleared before the read and put back if reading throws. Clear raises Reset
-        // without the old items, so their handlers are detached here; the fields put back are
-        // subscribed again as they are added.
-        foreach (var field in existingFieldSnapshot)
-        {
-            field.PropertyChanged -= FieldPropertyChanged;
-        }
-
+        // Fields are cleared before the read and put back if reading throws.
         Fields.Clear();
         ErrorMessage = string.Empty;
 
@@ -1018,6 +1011,9 @@ public sealed class ExcelDatasourceViewModel : ViewModelBase
         {
             foreach (ExcelFieldViewModel field in e.NewItems)
             {
+                // Clear raises Reset without the old items, so a field put back after it may still
+                // hold the handler; it is detached first so it is attached only once.
+                field.PropertyChanged -= FieldPropertyChanged;
                 field.PropertyChanged += FieldPropertyChanged;
             }
         }

@@ -615,13 +615,7 @@ namespace ObdeNix.AIBridge.ViewModels
 
             // Fields stays empty while the background read runs. It is filled again only after the
             // await, which resumes on the UI context, so the bound collection is never changed
-            // from the worker thread. Clear raises Reset without the old items, so their handlers
-            // are detached here; the fields put back below are subscribed again as they are added.
-            foreach ( var field in existingFieldSnapshot )
-            {
-                field.PropertyChanged -= FieldPropertyChanged;
-            }
-
+            // from the worker thread.
             Fields.Clear();
             ErrorMessage = string.Empty;
 
@@ -865,6 +859,9 @@ namespace ObdeNix.AIBridge.ViewModels
             {
                 foreach ( JsonFieldViewModel field in e.NewItems )
                 {
+                    // Clear raises Reset without the old items, so a field put back after it may
+                    // still hold the handler; it is detached first so it is attached only once.
+                    field.PropertyChanged -= FieldPropertyChanged;
                     field.PropertyChanged += FieldPropertyChanged;
                 }
             }
