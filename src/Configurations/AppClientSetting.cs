@@ -63,10 +63,8 @@ namespace ObdeNix.AIBridge.Configurations
                     return new AppClientSettingData();
                 }
 
-                var setting = JsonConvert.DeserializeObject<AppClientSettingData>(File.ReadAllText(ClientFilePath))
+                return JsonConvert.DeserializeObject<AppClientSettingData>(File.ReadAllText(ClientFilePath))
                     ?? new AppClientSettingData();
-
-                return setting;
             }
             catch
             {

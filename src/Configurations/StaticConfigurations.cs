@@ -7,5 +7,5 @@ public static class StaticConfigurations
 {
     public static string BaseDirectory => AppContext.BaseDirectory;
 
-    public static string defaultPluginFilesDirectory => Path.Combine(BaseDirectory, "plugins");
+    public static string DefaultPluginFilesDirectory => Path.Combine(BaseDirectory, "plugins");
 }

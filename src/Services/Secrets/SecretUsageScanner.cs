@@ -58,7 +58,7 @@ public sealed class SecretUsageScanner
         usages.AddRange(FindJsonUsagesUnder(Path.Combine(settingsPath, "lib", "templates"), settingsPath, token));
         // Plugin paths are made relative to the base directory, not the settings path, so they can
         // never collide with a settings entry.
-        usages.AddRange(FindJsonUsagesUnder(StaticConfigurations.defaultPluginFilesDirectory, StaticConfigurations.BaseDirectory, token));
+        usages.AddRange(FindJsonUsagesUnder(StaticConfigurations.DefaultPluginFilesDirectory, StaticConfigurations.BaseDirectory, token));
 
         // Paths are compared ignoring case, so two spellings of the same file merge into one
         // result.
@@ -152,7 +152,7 @@ public sealed class SecretUsageScanner
             Path.Combine(settingsPath, "scaffold-settings"),
             Path.Combine(settingsPath, "lib", "database"),
             Path.Combine(settingsPath, "lib", "templates"),
-            StaticConfigurations.defaultPluginFilesDirectory
+            StaticConfigurations.DefaultPluginFilesDirectory
         };
 
         foreach (var directory in directories.Where(Directory.Exists))
