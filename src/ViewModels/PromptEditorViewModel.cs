@@ -88,8 +88,8 @@ public sealed class PromptEditorViewModel : ViewModelBase
         MaxResponseLength = "2000";
         SystemMessage = string.Empty;
         PromptText = string.Empty;
-        ChatUserMessage = "Answer the chat question from the datasource context below. Keep the answer short, direct, and focused on what the user asked. Do not explain how the data was retrieved. Do not mention totalRowCount, candidateRowCount, selectedRowCount, sample rows, top rows, vector search, or datasource internals. For count questions, return the count first. Only add one short clarification if the exact count cannot be determined from the available context. Do not list evidence or examples unless the user asks for details.";
-        ChatPayloadJson = "{\n  \"mode\": \"chat\",\n  \"promptName\": \"{{promptName}}\",\n  \"outputLanguage\": \"{{outputLanguage}}\",\n  \"chatHistory\": \"{{chatHistory}}\",\n  \"requestParams\": \"{{requestParams}}\",\n  \"question\": \"{{question}}\",\n  \"datasources\": \"{{datasources}}\"\n}";
+        ChatUserMessage = ChatPromptDefaults.UserMessage;
+        ChatPayloadJson = ChatPromptDefaults.PayloadJson;
         AddMongoDbDatasourceCommand = new RelayCommand(AddMongoDbDatasource);
         AddCsvDatasourceCommand = new RelayCommand(AddCsvDatasource);
         AddExcelDatasourceCommand = new RelayCommand(AddExcelDatasource);
@@ -592,10 +592,10 @@ public sealed class PromptEditorViewModel : ViewModelBase
         SystemMessage = prompt.SystemMessage;
         PromptText = prompt.PromptText;
         ChatUserMessage = string.IsNullOrWhiteSpace(prompt.ChatUserMessage)
-            ? "Answer the chat question from the datasource context below. Keep the answer short, direct, and focused on what the user asked. Do not explain how the data was retrieved. Do not mention totalRowCount, candidateRowCount, selectedRowCount, sample rows, top rows, vector search, or datasource internals. For count questions, return the count first. Only add one short clarification if the exact count cannot be determined from the available context. Do not list evidence or examples unless the user asks for details."
+            ? ChatPromptDefaults.UserMessage
             : prompt.ChatUserMessage;
         ChatPayloadJson = string.IsNullOrWhiteSpace(prompt.ChatPayloadJson)
-            ? "{\n  \"mode\": \"chat\",\n  \"promptName\": \"{{promptName}}\",\n  \"outputLanguage\": \"{{outputLanguage}}\",\n  \"chatHistory\": \"{{chatHistory}}\",\n  \"requestParams\": \"{{requestParams}}\",\n  \"question\": \"{{question}}\",\n  \"datasources\": \"{{datasources}}\"\n}"
+            ? ChatPromptDefaults.PayloadJson
             : prompt.ChatPayloadJson;
 
         DataSources.Clear();
