@@ -327,10 +327,9 @@ namespace ObdeNix.AIBridge.ViewModels
                 return;
             }
 
-            var modelForSelection = string.IsNullOrWhiteSpace(model)
+            SelectedModelName = string.IsNullOrWhiteSpace(model)
                 ? (ModelNames.FirstOrDefault() ?? OtherModelOption)
                 : OtherModelOption;
-            SelectedModelName = modelForSelection;
             CustomModelName = string.IsNullOrWhiteSpace(model) ? customModelName : model;
         }
 
