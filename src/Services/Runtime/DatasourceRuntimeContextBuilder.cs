@@ -2,7 +2,6 @@ using System.Text;
 using ExcelDataReader;
 using MongoDB.Bson;
 using MongoDB.Driver;
-using Newtonsoft.Json.Linq;
 using nietras.SeparatedValues;
 using ObdeNix.AIBridge.Configurations;
 using ObdeNix.AIBridge.ViewModels;
@@ -67,27 +66,27 @@ public sealed class DatasourceRuntimeContextBuilder
         {
             if (string.Equals(datasource.Type, "MongoDB", StringComparison.OrdinalIgnoreCase))
             {
-                var info = ((JToken)datasource.Settings).ToObject<MongoDbDatasourceInfo>();
+                var info = datasource.Settings.ToObject<MongoDbDatasourceInfo>();
                 return info == null ? CreateInvalidContext(datasource, "MongoDB datasource settings are invalid.") : await BuildMongoDbContextAsync(datasource, info, requestData, retrievalOptions, cancellationToken);
             }
             if (string.Equals(datasource.Type, "CSV", StringComparison.OrdinalIgnoreCase))
             {
-                var info = ((JToken)datasource.Settings).ToObject<CsvDatasourceInfo>();
+                var info = datasource.Settings.ToObject<CsvDatasourceInfo>();
                 return info == null ? CreateInvalidContext(datasource, "CSV datasource settings are invalid.") : BuildCsvContext(datasource, info, requestData, retrievalOptions);
             }
             if (string.Equals(datasource.Type, "Excel", StringComparison.OrdinalIgnoreCase))
             {
-                var info = ((JToken)datasource.Settings).ToObject<ExcelDatasourceInfo>();
+                var info = datasource.Settings.ToObject<ExcelDatasourceInfo>();
                 return info == null ? CreateInvalidContext(datasource, "Excel datasource settings are invalid.") : BuildExcelContext(datasource, info, requestData, retrievalOptions);
             }
             if (string.Equals(datasource.Type, "JSON", StringComparison.OrdinalIgnoreCase))
             {
-                var info = ((JToken)datasource.Settings).ToObject<JsonDatasourceInfo>();
+                var info = datasource.Settings.ToObject<JsonDatasourceInfo>();
                 return info == null ? CreateInvalidContext(datasource, "JSON datasource settings are invalid.") : BuildJsonContext(datasource, info, requestData, retrievalOptions);
             }
             if (string.Equals(datasource.Type, "Text", StringComparison.OrdinalIgnoreCase))
             {
-                var info = ((JToken)datasource.Settings).ToObject<TextDatasourceInfo>();
+                var info = datasource.Settings.ToObject<TextDatasourceInfo>();
                 return info == null ? CreateInvalidContext(datasource, "Text datasource settings are invalid.") : BuildTextContext(datasource, info, requestData, retrievalOptions);
             }
             return CreateInvalidContext(datasource, $"Datasource type '{datasource.Type}' is not supported yet.");

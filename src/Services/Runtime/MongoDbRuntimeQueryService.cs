@@ -67,7 +67,7 @@ namespace ObdeNix.AIBridge.Services.Runtime
             await ForEachDocumentAsync(
                 collection,
                 filterQuery,
-                maxRows <= 0 ? (int?)null : maxRows,
+                maxRows <= 0 ? null : maxRows,
                 (document, _) =>
                 {
                     result.Add(document);
