@@ -1164,10 +1164,9 @@ namespace ObdeNix.AIBridge.Services.Runtime
         {
             List<FieldRuntimeContext> fields = CreateCsvFields(info);
             Sep sep = GetSep(info.Delimiter);
-            string delimiterMode = info.Delimiter;
 
-            if (string.Equals(delimiterMode, "Full", StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(delimiterMode, "Byte size", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(info.Delimiter, "Full", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(info.Delimiter, "Byte size", StringComparison.OrdinalIgnoreCase))
             {
                 // The rows hold only "content", so the text is built from that field alone; a
                 // selected "content" field keeps its description.

@@ -677,11 +677,10 @@ CREATE INDEX IF NOT EXISTS ix_vector_documents_source
             var tableName = GetVectorTableName(group.Key);
             foreach (var item in group)
             {
-                var rowId = item.rowId;
                 using var command = connection.CreateCommand();
                 command.Transaction = transaction;
                 command.CommandText = $"DELETE FROM {tableName} WHERE rowid = $rowid;";
-                AddParameter(command, "$rowid", rowId);
+                AddParameter(command, "$rowid", item.rowId);
                 // A failed vector delete, for example when that table does not exist, is ignored
                 // so the document rows are still removed.
                 try
