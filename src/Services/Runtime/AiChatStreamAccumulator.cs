@@ -30,14 +30,14 @@ internal sealed class AiChatStreamAccumulator
 
         try
         {
-            var j = JObject.Parse(payload);
+            var json = JObject.Parse(payload);
             // Only the first choice is read; chunks without delta content yield an empty string.
-            var content = j["choices"]?.First?["delta"]?["content"]?.ToString() ?? string.Empty;
+            var content = json["choices"]?.First?["delta"]?["content"]?.ToString() ?? string.Empty;
             if (!string.IsNullOrEmpty(content))
                 _answer.Append(content);
 
             // A later usage object replaces an earlier one rather than adding to it.
-            if (j["usage"] is JObject usage)
+            if (json["usage"] is JObject usage)
             {
                 Usage = new AiTokenUsage(
                     usage["prompt_tokens"]?.ToObject<int>(),
@@ -46,7 +46,7 @@ internal sealed class AiChatStreamAccumulator
             }
 
             // Keeps the last error seen; chunks without an error leave it unchanged.
-            ErrorMessage = j["error"]?["message"]?.ToString() ?? ErrorMessage;
+            ErrorMessage = json["error"]?["message"]?.ToString() ?? ErrorMessage;
             return new AiChatStreamDelta(content, false);
         }
         catch

@@ -790,10 +790,10 @@ namespace ObdeNix.AIBridge.Services.Runtime
             if (value is string text)
                 return string.IsNullOrWhiteSpace(text);
 
-            if (value is JValue marker)
-                return marker.Type == JTokenType.Null ||
-                       marker.Type == JTokenType.Undefined ||
-                       (marker.Type == JTokenType.String && string.IsNullOrWhiteSpace(marker.Value<string>()));
+            if (value is JValue jsonValue)
+                return jsonValue.Type == JTokenType.Null ||
+                       jsonValue.Type == JTokenType.Undefined ||
+                       (jsonValue.Type == JTokenType.String && string.IsNullOrWhiteSpace(jsonValue.Value<string>()));
 
             if (value is JArray array)
                 return array.Count == 0;
