@@ -47,7 +47,7 @@ public sealed class RuntimeIntentRouter
     }
 
     /// <summary>
-    /// Gets the singleton instance used by <see cref="PromptRuntime"/>.
+    /// Gets the singleton instance used by <see cref="PromptRuntimeService"/>.
     /// </summary>
     public static RuntimeIntentRouter Instance => _instance ??= new RuntimeIntentRouter();
 

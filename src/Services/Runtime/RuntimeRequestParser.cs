@@ -18,7 +18,7 @@ public sealed class RuntimeRequestParser
     }
 
     /// <summary>
-    /// Gets the singleton instance used by <see cref="PromptRuntime"/>.
+    /// Gets the singleton instance used by <see cref="ObdeNixAiBridgeEndpoints"/>.
     /// </summary>
     public static RuntimeRequestParser Instance => _instance ??= new RuntimeRequestParser();
 
