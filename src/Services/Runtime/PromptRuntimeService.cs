@@ -880,17 +880,7 @@ namespace ObdeNix.AIBridge.Services.Runtime
 
             var requestParams = JObject.FromObject(requestData.Parameters);
             var template = string.IsNullOrWhiteSpace(prompt.ChatPayloadJson)
-                ? """
-{
-  "mode": "chat",
-  "promptName": "{{promptName}}",
-  "outputLanguage": "{{outputLanguage}}",
-  "chatHistory": "{{chatHistory}}",
-  "requestParams": "{{requestParams}}",
-  "question": "{{question}}",
-  "datasources": "{{datasources}}"
-}
-"""
+                ? ChatPromptDefaults.PayloadJson
                 : prompt.ChatPayloadJson;
 
             var renderData = new ChatPayloadTemplateData(
@@ -914,7 +904,7 @@ namespace ObdeNix.AIBridge.Services.Runtime
             tablePayload["datasourceRowFormat"] ??= "columns_rows";
 
             var instructionText = string.IsNullOrWhiteSpace(prompt.ChatUserMessage)
-                ? "Answer the chat question from the datasource context below. Keep the answer short, direct, and focused on what the user asked. Do not explain how the data was retrieved. Do not mention totalRowCount, candidateRowCount, selectedRowCount, sample rows, top rows, vector search, or datasource internals. For count questions, return the count first. Only add one short clarification if the exact count cannot be determined from the available context. Do not list evidence or examples unless the user asks for details."
+                ? ChatPromptDefaults.UserMessage
                 : prompt.ChatUserMessage;
             // Request parameters are filled into the chat instruction, whether it is the default
             // text or a custom one.
