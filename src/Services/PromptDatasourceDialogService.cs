@@ -6,8 +6,6 @@ using ObdeNix.AIBridge.ViewModels;
 using ObdeNix.AIBridge.Windows;
 using System.Windows;
 
-using Newtonsoft.Json.Linq;
-
 
 namespace ObdeNix.AIBridge.Services
 {
@@ -150,7 +148,7 @@ namespace ObdeNix.AIBridge.Services
             {
                 foreach (var datasource in prompt.DataSources.Where(item => item.Type == "MongoDB"))
                 {
-                    var info = ((JToken)datasource.Settings).ToObject<MongoDbDatasourceInfo>();
+                    var info = datasource.Settings.ToObject<MongoDbDatasourceInfo>();
 
                     if (info == null || string.IsNullOrWhiteSpace(info.ConnectionString))
                         continue;
