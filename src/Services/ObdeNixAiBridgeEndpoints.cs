@@ -81,7 +81,7 @@ namespace ObdeNix.AIBridge.Services
                     string.Empty,
                     string.Empty,
                     "Prompt endpoint was not found or is stopped.",
-                    DateTimeOffset.Now), statusCode: 404);
+                    DateTimeOffset.Now), statusCode: StatusCodes.Status404NotFound);
             }
 
             PromptRuntimeLogService.Instance.LogLocalized(prompt, "RuntimeRequestReceived", "Request received. RequestId={0}; Method={1}; Endpoint={2}.", requestId, method, endpointPath);
@@ -98,7 +98,7 @@ namespace ObdeNix.AIBridge.Services
                         prompt.Name,
                         string.Empty,
                         authErrorMessage,
-                        DateTimeOffset.Now), statusCode: 401);
+                        DateTimeOffset.Now), statusCode: StatusCodes.Status401Unauthorized);
                 }
             }
 
