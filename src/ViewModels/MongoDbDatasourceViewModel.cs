@@ -663,8 +663,13 @@ public sealed class MongoDbDatasourceViewModel : ViewModelBase
         foreach (MongoDbFieldViewModel field in e.OldItems ?? Array.Empty<MongoDbFieldViewModel>())
             field.PropertyChanged -= FieldPropertyChanged;
 
+        // Clear raises Reset without the old items, so a field put back after it may still hold
+        // the handler; it is detached first so it is attached only once.
         foreach (MongoDbFieldViewModel field in e.NewItems ?? Array.Empty<MongoDbFieldViewModel>())
+        {
+            field.PropertyChanged -= FieldPropertyChanged;
             field.PropertyChanged += FieldPropertyChanged;
+        }
 
         OnPropertyChanged(nameof(AllFieldsSelected));
         RefreshFieldOptions();
