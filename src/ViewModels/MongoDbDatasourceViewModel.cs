@@ -488,13 +488,13 @@ public sealed class MongoDbDatasourceViewModel : ViewModelBase
     /// </summary>
     private async Task<List<(string Name, string DataType)>> ReadSampleFieldsAsync()
     {
-        var connectionString = ConnectionString
-            .Replace("[username]", Uri.EscapeDataString(Username), StringComparison.OrdinalIgnoreCase)
-            .Replace("[password]", Uri.EscapeDataString(Password), StringComparison.OrdinalIgnoreCase);
-        using var client = new MongoClient(connectionString);
+        using var client = new MongoClient(VectorRuntimeContextBuilder.ResolveMongoConnectionString(ToInfo()));
         var collection = client.GetDatabase(DatabaseName).GetCollection<BsonDocument>(CollectionName);
         var queryService = MongoDbRuntimeQueryService.Instance;
-        var filterQuery = queryService.ContainsRuntimePlaceholders(FilterQuery) ? string.Empty : FilterQuery;
+        // [now] is filled as the sync fills it; other placeholders are left for the check below.
+        var filterQuery = RuntimeTemplateService.Instance.Replace(FilterQuery, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase));
+        if (queryService.ContainsRuntimePlaceholders(filterQuery))
+            filterQuery = string.Empty;
         var documents = await queryService.ReadDocumentsAsync(collection, filterQuery, SampleDocumentCount, CancellationToken.None);
 
         var fields = new List<(string Name, string DataType)>();
@@ -552,7 +552,7 @@ public sealed class MongoDbDatasourceViewModel : ViewModelBase
             Fields.Add(field);
         }
 
-        foreach (var existing in existingFields.Where(existing => !Fields.Any(field => string.Equals(field.FieldName, existing.FieldName, StringComparison.OrdinalIgnoreCase))))
+        foreach (var existing in existingFields.Where(existing => string.IsNullOrWhiteSpace(existing.FieldName) || !Fields.Any(field => string.Equals(field.FieldName, existing.FieldName, StringComparison.OrdinalIgnoreCase))))
             Fields.Add(existing);
     }
 

@@ -646,7 +646,7 @@ namespace ObdeNix.AIBridge.Services.Runtime
         /// characters such as '@' or ':' in credentials do not break the connection string. A null
         /// credential becomes empty.
         /// </summary>
-        private static string ResolveMongoConnectionString(MongoDbDatasourceInfo info)
+        internal static string ResolveMongoConnectionString(MongoDbDatasourceInfo info)
         {
             return info.ConnectionString
                 .Replace("[username]", Uri.EscapeDataString(info.Username ?? string.Empty), StringComparison.OrdinalIgnoreCase)
