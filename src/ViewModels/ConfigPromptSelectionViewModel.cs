@@ -32,15 +32,14 @@ public sealed class ConfigPromptSelectionViewModel : ViewModelBase
         // unknown GroupId falls back to "Default". Groups without prompts are left out.
         var orderedGroups = new List<(string? Id, string Name)> { (null, "Default") };
         orderedGroups.AddRange(groups.OrderBy(group => group.Index).Select(group => ((string?)group.Id, group.Name)));
-        var promptList = prompts.ToList();
-        string? GroupIdOf(PromptInfo prompt) => !string.IsNullOrWhiteSpace(prompt.GroupId) && orderedGroups.Any(group => group.Id == prompt.GroupId)
+        var groupIds = orderedGroups.Select(group => group.Id).ToHashSet();
+        var promptsByGroup = prompts.ToLookup(prompt => !string.IsNullOrWhiteSpace(prompt.GroupId) && groupIds.Contains(prompt.GroupId)
             ? prompt.GroupId
-            : null;
+            : null);
         Groups = new ObservableCollection<ConfigPromptSelectionGroupViewModel>();
         foreach (var group in orderedGroups)
         {
-            var groupPrompts = promptList
-                .Where(prompt => GroupIdOf(prompt) == group.Id)
+            var groupPrompts = promptsByGroup[group.Id]
                 .Select(prompt => new ConfigPromptSelectionItemViewModel(prompt.Id, prompt.Name, SelectionChanged))
                 .ToList();
             if (groupPrompts.Count > 0)
