@@ -94,11 +94,7 @@ public class TextEditor : Control
 
     public int SelectionLength => _textBox.SelectionLength;
 
-    public int CaretOffset
-    {
-        get => _textBox.CaretIndex;
-        set => _textBox.CaretIndex = value;
-    }
+    public int CaretOffset => _textBox.CaretIndex;
 
     public void Select(int start, int length) => _textBox.Select(start, length);
 
@@ -108,9 +104,6 @@ public class TextEditor : Control
     /// </summary>
     public void ScrollToLine(int line)
     {
-        if (Document.LineCount == 0)
-            return;
-
         var offset = Document.GetLineByNumber(Math.Clamp(line, 1, Document.LineCount)).Offset;
         _textBox.UpdateLayout();
         var index = _textBox.GetLineIndexFromCharacterIndex(offset);

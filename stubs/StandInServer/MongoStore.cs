@@ -191,11 +191,12 @@ public sealed class MongoStore
 
     private static BsonDocument Project(BsonDocument document, BsonDocument specification)
     {
-        var inclusion = specification.Any(item => item.Name != "_id" && !IsFalse(item.Value));
+        // _id alone may be included; beside other fields it never makes the projection an inclusion.
+        var inclusion = specification.Any(item => !IsFalse(item.Value) && (item.Name != "_id" || specification.ElementCount == 1));
         if (!inclusion)
         {
             var result = document.DeepClone().AsBsonDocument;
-            foreach (var item in specification)
+            foreach (var item in specification.Where(item => IsFalse(item.Value)))
                 SetPath(result, item.Name, null);
             return result;
         }
