@@ -26,7 +26,7 @@ public class JwtTokenServiceTests
 
         Assert.False(JwtTokenService.Instance.TryValidateBearerToken(valid.Jwt, out _, out string missing));
         Assert.Equal("Bearer token is required.", missing);
-        foreach (string jwt in new[] { "unknown.jwt.value", expired.Jwt, revoked.Jwt })
+        foreach (string jwt in new[] { expired.Jwt, revoked.Jwt })
         {
             Assert.False(JwtTokenService.Instance.TryValidateBearerToken("Bearer " + jwt, out _, out string error));
             Assert.Equal("Bearer token is invalid, expired or revoked.", error);

@@ -43,7 +43,7 @@ public sealed class WebServerHostServiceTests : IClassFixture<WebServerFixture>
         _client = fixture.Client;
         // Another settings test may have replaced the users; the default admin is put back.
         var users = UserSetting.Instance.Setting.Users;
-        if (!users.Any(user => user.IsEnabled && user.Username == "admin" && user.Password == "admin"))
+        if (UserSetting.Instance.FindEnabledUser("admin", "admin") == null)
             UserSetting.Instance.ReplaceAll(users.Append(new UserInfo { Username = "admin", Password = "admin", Name = "admin", Role = "Admin" }).ToList());
     }
 
