@@ -13,6 +13,11 @@ internal static class TestSettingsFolder
     [ModuleInitializer]
     internal static void Initialize()
     {
+        // On Windows ApplicationData is the user's own folder and no variable moves it, so the
+        // tests would change the real settings there.
+        if (OperatingSystem.IsWindows())
+            throw new PlatformNotSupportedException("The tests rewrite the settings folder, which on Windows is the user's own: run them on Linux or WSL.");
+
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
     }
